@@ -263,12 +263,12 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             {
                 return Get(GetNthItemId(nThItem));
             }
-            // The assigned value is ignored. The setter re-reads the item at that position and
-            // writes it back unchanged through Modify.
+            // The assigned item takes the id of the item at that position and is written back
+            // through Modify.
             set
             {
-                var existing = Get(GetNthItemId(nThItem));
-                Modify(existing);
+                value.ItemId = GetNthItemId(nThItem);
+                Modify(value);
             }
         }
 
@@ -459,7 +459,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
                 cmd.CommandText = string.Format("select ({0} + 1) from {1} order by {0} desc limit (1);", Schema.Type_tbl.Columns.TypeId, Schema.Type_tbl.Name);
                 var result = cmd.ExecuteScalar();
                 if (result != null)
-                    typeId = (int)result;
+                    typeId = (int)(long)result;
 
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = string.Format("SELECT * FROM {0}", Schema.Type_tbl.Name);
@@ -1072,7 +1072,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
 
         public virtual IEnumerable<T> GetItemsByType<T>(bool includeBinaryFields = true) where T : CacheItemBase
         {
-            return GetItemsByType(new List<Type>() { typeof(T) }, includeBinaryFields).Cast<T>();
+            return GetItemsByType(new List<Type>() { typeof(T) }, includeBinaryFields).OfType<T>();
         }
 
         /// <summary>
@@ -1578,7 +1578,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
         /// </summary>
         public CacheItemBase Last()
         {
-            _cacheLock.EnterReadLock();
+            _cacheLock.EnterUpgradeableReadLock();
             try
             {
                 int itemId = 0;
@@ -1605,14 +1605,13 @@ namespace LanbeLio.OfficeFormulas.ContentCache
                     }
                 }
 
-                // Get is called while this read lock is held. The recursive lock policy allows
-                // Get's own read lock, but Get's FillTypeCache cannot take the write lock here if
-                // the map is still empty.
+                // Get is called while this lock is held. The recursive lock policy allows Get's
+                // own read lock, and the upgradeable lock lets Get fill the type map.
                 return Get(itemId);
             }
             finally
             {
-                _cacheLock.ExitReadLock();
+                _cacheLock.ExitUpgradeableReadLock();
             }
         }
 
@@ -1695,18 +1694,18 @@ namespace LanbeLio.OfficeFormulas.ContentCache
 
                         sqlCmd.CommandType = CommandType.Text;
 
-                        // maxResults 0 means no outer limit. Any other value is written into the
-                        // select text.
+                        // maxResults 0 means no outer limit. Any other value is written after the
+                        // order by.
                         var q = string.Empty;
                         
                         // SQL Compact doesn't accept LIMIT () with nothing inside the parentheses.
                         if(maxResults == 0)
                         {
-                            q = "SELECT itf.*, ratio";
+                            q = "";
                         }
                         else
                         {
-                            q = string.Format("SELECT itf.*, ratio LIMIT ({0}) ", maxResults);
+                            q = string.Format(" LIMIT ({0})", maxResults);
                         }
 
 
@@ -1715,7 +1714,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
                         // grams of a padded string. Shared grams use the smaller count per gram.
                         // For example, q=3, a field of length 5 (7 grams) and a query of 6 grams
                         // sharing 4 gives (4/7)·(4/6) ≈ 0.381.
-                        sqlCmd.CommandText = q + string.Format(@"
+                        sqlCmd.CommandText = "SELECT itf.*, ratio" + string.Format(@"
 FROM 
 (
 	SELECT
@@ -1758,7 +1757,7 @@ inner join {5} i on i.{6} = itf.{6}",
                         }
 
 
-                        sqlCmd.CommandText += "\n order by ratio desc;";
+                        sqlCmd.CommandText += "\n order by ratio desc" + q + ";";
 
                         using (SQLiteDataReader reader = sqlCmd.ExecuteReader())
                         {
@@ -2048,7 +2047,7 @@ inner join {14} pcr on i.{3} = pcr.{15}",
         /// </summary>
         public IEnumerable<Field> QueryFields(string query, int maxResults = 0, IEnumerable<Type> itemTypes = null, bool wildcardPrefix = true, bool wildcardSuffix = true)
         {
-            _cacheLock.EnterReadLock();
+            _cacheLock.EnterUpgradeableReadLock();
             try
             {
                 LinkedList<Field> results = new LinkedList<Field>();
@@ -2091,7 +2090,6 @@ inner join {14} pcr on i.{3} = pcr.{15}",
 from
     {0} itf
     inner join {2} i on i.{3} = itf.{3}
-    limit ({4})
 where
     itf.{1} like @query", Schema.ItemField_tbl.Name, Schema.ItemField_tbl.Columns.PropertyValueAsString,
                                     Schema.Item_tbl.Name, Schema.Item_tbl.Columns.ItemId, maxResults);
@@ -2102,6 +2100,8 @@ where
                             limitText += string.Format("\nand i.{1} in ({0})", typeIds, Schema.Item_tbl.Columns.TypeId);
                         }
 
+                        // A negative limit is no limit, which maxResults 0 stands for.
+                        limitText += string.Format("\nlimit ({0})", maxResults > 0 ? maxResults : -1);
                         sqlCmd.CommandText = limitText;
 
 
@@ -2124,7 +2124,7 @@ where
             }
             finally
             {
-                _cacheLock.ExitReadLock();
+                _cacheLock.ExitUpgradeableReadLock();
             }
         }
 
@@ -2134,7 +2134,7 @@ where
         /// </summary>
         public IEnumerable<Field> QueryFields(IEnumerable<string> queries, int maxResults = 0, IEnumerable<Type> itemTypes = null, bool wildcardPrefix = true, bool wildcardSuffix = true)
         {
-            _cacheLock.EnterReadLock();
+            _cacheLock.EnterUpgradeableReadLock();
             try
             {
                 LinkedList<Field> results = new LinkedList<Field>();
@@ -2186,7 +2186,6 @@ where
                         from
                             {0} itf
                             inner join {2} i on i.{3} = itf.{3}
-                            limit ({4})
                         where
                         ",
                         Schema.ItemField_tbl.Name, Schema.ItemField_tbl.Columns.PropertyValueAsString,
@@ -2204,6 +2203,8 @@ where
                             limitText += string.Format("\nand i.{1} in ({0})", typeIds, Schema.Item_tbl.Columns.TypeId);
                         }
 
+                        // A negative limit is no limit, which maxResults 0 stands for.
+                        limitText += string.Format("\nlimit ({0})", maxResults > 0 ? maxResults : -1);
                         sqlCmd.CommandText = limitText;
 
 
@@ -2226,7 +2227,7 @@ where
             }
             finally
             {
-                _cacheLock.ExitReadLock();
+                _cacheLock.ExitUpgradeableReadLock();
             }
         }
 
@@ -2346,7 +2347,7 @@ where
                         group by itf.{0}", Schema.ItemField_tbl.Columns.ItemId);
 
                         limitText += string.Format(@"
-                        limit ({0})", maxResults);
+                        limit ({0})", maxResults > 0 ? maxResults : -1);
 
                         var commandText = string.Format(@"
                         select
@@ -2439,8 +2440,8 @@ where
                                             BinaryField field = ReflectionCache.GetNewObject<BinaryField>();
                                             field.CacheParent = this;
 
-                                            field.ItemParent = itemLookup[field.ItemId];
                                             field.Populate(reader, binaryFields: true);
+                                            field.ItemParent = itemLookup[field.ItemId];
                                             itemLookup[field.ItemId].SetField(field);
                                         }
                                     }
@@ -2501,7 +2502,7 @@ where
 
                         foreach (var query in queries)
                         {
-                            var _query = string.Empty;
+                            var _query = query;
                             if (wildcardPrefix)
                                 _query = string.Format("%{0}", query);
 
@@ -2510,9 +2511,10 @@ where
                             parameters.Add(_query);
                         }
 
-                        // The patterns are bound as one string parameter. The whole joined text is
-                        // a single value compared with IN, not a list of values.
-                        sqlCmd.Parameters.Add(new SQLiteParameter("@query", string.Join(",", parameters.Select(queryItem => string.Format("'{0}'", queryItem)))));
+                        // Each pattern is bound as its own parameter and matched with LIKE, so a
+                        // field matches if any one pattern matches.
+                        for (int n = 0; n < parameters.Count; n++)
+                            sqlCmd.Parameters.Add(new SQLiteParameter("@query" + n, parameters[n]));
 
                         string limitText = string.Empty;
 
@@ -2530,7 +2532,6 @@ where
                             itf.{0}
                         from
                             {1} itf
-                            limit ({2})
                         ", Schema.ItemField_tbl.Columns.ItemId, Schema.ItemField_tbl.Name, maxResults);
 
                         if (itemTypes != null)
@@ -2541,7 +2542,7 @@ where
 
                         limitText += string.Format(@"
                         where
-                            itf.{0} in (@query)", Schema.ItemField_tbl.Columns.PropertyValueAsString);
+                            ({0})", string.Join(" or ", parameters.Select((_, n) => string.Format("itf.{0} like @query{1}", Schema.ItemField_tbl.Columns.PropertyValueAsString, n))));
 
                         if (propertyNames != null)
                         {
@@ -2566,7 +2567,8 @@ where
                         }
 
                         limitText += string.Format(@"
-                        group by itf.{0}", Schema.ItemField_tbl.Columns.ItemId);
+                        group by itf.{0}
+                        limit ({1})", Schema.ItemField_tbl.Columns.ItemId, maxResults > 0 ? maxResults : -1);
 
                         var commandText = string.Empty;
                         commandText = string.Format(@"
@@ -2657,8 +2659,8 @@ where
                                             BinaryField field = ReflectionCache.GetNewObject<BinaryField>();
                                             field.CacheParent = this;
 
-                                            field.ItemParent = itemLookup[field.ItemId];
                                             field.Populate(reader, binaryFields: true);
+                                            field.ItemParent = itemLookup[field.ItemId];
                                             itemLookup[field.ItemId].SetField(field);
                                         }
                                     }
@@ -2790,11 +2792,13 @@ where
         /// </summary>
         public void Clear()
         {
-            // Only content tables are emptied, plus Type_tbl. ItemTree_tbl is not in the list, and
-            // TypeCache is left as it is.
+            // Content tables are emptied, with ItemTree_tbl and Type_tbl, and TypeCache starts again
+            // empty.
             _cacheLock.EnterWriteLock();
             try
             {
+                TypeCache = new BiDictionary<short, string>();
+
                 using (var sqlConn = new SQLiteConnection(ConnectionString))
                 {
                     sqlConn.Open();
@@ -2810,12 +2814,14 @@ where
                     delete from {2};
                     delete from {3};
                     delete from {4};
+                    delete from {5};
                     ",
                         Schema.ItemBinaryField_tbl.Name,
                         Schema.Search_Field_QGram_tbl.Name,
                         Schema.ItemField_tbl.Name,
                         Schema.Item_tbl.Name,
-                        Schema.Type_tbl.Name);
+                        Schema.Type_tbl.Name,
+                        Schema.ItemTree_tbl.Name);
 
                         sqlCmd.CommandText = output;
                         sqlCmd.CommandType = CommandType.Text;
@@ -3069,9 +3075,9 @@ where
                     cmd.CommandType = CommandType.Text;
                     foreach ( var index in deleteableIndexes )
                     {
-                        // The [table].[index] form is passed as written. A failure lands in the
-                        // empty catch.
-                        cmd.CommandText = string.Format( "drop index [{0}].[{1}]", tableName, index.Name );
+                        // An index that does not exist yet, as before the first insert, lands in
+                        // the empty catch.
+                        cmd.CommandText = string.Format( "drop index [{1}]", tableName, index.Name );
                         cmd.ExecuteNonQuery( );
                     }
                 }
@@ -3086,8 +3092,8 @@ where
         }
 
         /// <summary>
-        /// Recreates the declared indexes after a bulk insert. No error is caught here, so an index
-        /// that already exists makes the insert path throw.
+        /// Recreates the declared indexes after a bulk insert, once DropIndexesFor has dropped them.
+        /// No error is caught here.
         /// </summary>
         protected void AddIndexesFor( string tableName, SQLiteCommand cmd )
         {
@@ -3199,7 +3205,7 @@ where
                             var result = sqlCmd.ExecuteScalar( );
                             // New field ids continue after the current maximum. 1 is used when the
                             // table is empty.
-                            currentMaxId = result == null ? 1 : (int)result;
+                            currentMaxId = result == null ? 1 : (int)(long)result;
 
                             sqlCmd.CommandText = string.Format( "SELECT * FROM {0}", Schema.ItemField_tbl.Name );
                             sqlCmd.CommandType = CommandType.Text;
@@ -3264,15 +3270,16 @@ where
                             sqlCmd.CommandType = CommandType.Text;
 
                             using ( var sqlAdap = new SQLiteDataAdapter( sqlCmd ) )
+                            using ( var sqlBuilder = new SQLiteCommandBuilder( sqlAdap ) )
                             using ( var dataSet = new DataSet( ) )
                             {
+                                sqlAdap.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                                 sqlAdap.Fill( dataSet );
                                 List<DataRow> updateRows = new List<DataRow>( );
 
                                 foreach ( var field in mutatedFields )
                                 {
-                                    // Rows.Find depends on the filled table knowing its primary
-                                    // key. That holds only if the adapter loaded key information
+                                    // Rows.Find uses the primary key, which the adapter loads
                                     // along with the rows.
                                     var row = dataSet.Tables[0].Rows.Find( field.ItemFieldId );
 
@@ -3378,7 +3385,7 @@ where
                             sqlCmd.CommandText = string.Format( "select ({0} + 1) from {1} order by {0} desc limit (1);", Schema.ItemBinaryField_tbl.Columns.ItemBinaryFieldId, Schema.ItemBinaryField_tbl.Name );
                             sqlCmd.CommandType = CommandType.Text;
                             var result = sqlCmd.ExecuteScalar( );
-                            var binaryMaxId = result == null ? 1 : (int)result;
+                            var binaryMaxId = result == null ? 1 : (int)(long)result;
 
                             sqlCmd.CommandText = string.Format( "SELECT * FROM {0}", Schema.ItemBinaryField_tbl.Name );
                             sqlCmd.CommandType = CommandType.Text;
@@ -3412,8 +3419,10 @@ where
                             sqlCmd.CommandType = CommandType.Text;
 
                             using ( var sqlAdap = new SQLiteDataAdapter( sqlCmd ) )
+                            using ( var sqlBuilder = new SQLiteCommandBuilder( sqlAdap ) )
                             using ( var dataSet = new DataSet( ) )
                             {
+                                sqlAdap.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                                 sqlAdap.Fill( dataSet );
                                 List<DataRow> updateRows = new List<DataRow>( );
 
@@ -3489,7 +3498,7 @@ where
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = string.Format( "select ({0} + 1) from {1} order by {0} desc limit (1);", Schema.Item_tbl.Columns.ItemId, Schema.Item_tbl.Name );
                 var result = cmd.ExecuteScalar( );
-                var currentMaxId = result == null ? 1 : (int)result;
+                var currentMaxId = result == null ? 1 : (int)(long)result;
 
                 // Indexes are dropped around each bulk insert and recreated afterward, so the
                 // inserts do not maintain them row by row.
@@ -3530,7 +3539,7 @@ where
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = string.Format( "select ({0} + 1) from {1} order by {0} desc limit (1);", Schema.ItemField_tbl.Columns.ItemFieldId, Schema.ItemField_tbl.Name );
                 result = cmd.ExecuteScalar( );
-                var itemFieldMaxId = result == null ? 1 : (int)result;
+                var itemFieldMaxId = result == null ? 1 : (int)(long)result;
 
                 DropIndexesFor( Schema.ItemField_tbl.Name, cmd );
                 cmd.CommandType = CommandType.Text;
@@ -3611,7 +3620,7 @@ where
                         cmd.CommandText = string.Format( "select ({0} + 1) from {1} order by {0} desc limit (1);", Schema.ItemBinaryField_tbl.Columns.ItemBinaryFieldId, Schema.ItemBinaryField_tbl.Name );
                         cmd.CommandType = CommandType.Text;
                         result = cmd.ExecuteScalar( );
-                        var itemBinaryFieldMaxId = result == null ? 1 : (int)result;
+                        var itemBinaryFieldMaxId = result == null ? 1 : (int)(long)result;
 
                         cmd.CommandType = CommandType.Text;
 
