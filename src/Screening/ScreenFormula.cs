@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using GMI.ExcelWrappers;
+using FENDALIO.ExcelWrappers;
 using System.Text.RegularExpressions;
 using LanbeLio.Excel.Addin;
 using LanbeLio.OfficeFormula.UI.Windows.Forms;
