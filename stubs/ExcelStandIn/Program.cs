@@ -54,6 +54,7 @@ namespace ExcelStandIn
             string text = i + 1 < args.Length ? args[i + 1] : null;
 
             Console.WriteLine("Estimates data vendor before the start: {0}", UserOfficeSettings.Default.EstimatesDataVendorId);
+            int freeBefore = FreePoolThreads();
             Startup.Start(new ApplicationWrapper(workbook, activeCell, editMode));
             Console.WriteLine("Add-in initialized: {0}", InitializationManager.Default.Initialized);
 
@@ -74,7 +75,7 @@ namespace ExcelStandIn
                     Console.WriteLine("  {0}: {1}", cell.Key, cell.Value);
                 }
             }
-            WaitForBackgroundWork();
+            WaitForBackgroundWork(freeBefore);
             Console.WriteLine("Estimates data vendor: {0} (kept in {1})", UserOfficeSettings.Default.EstimatesDataVendorId, UserOfficeSettings.FilePath);
             return 0;
         }
@@ -115,19 +116,24 @@ namespace ExcelStandIn
         }
 
         /// <summary>
-        /// Waits, at most five seconds, until the add-in's work on pool threads is done.
+        /// Waits, at most five seconds, until as many pool threads are free as were before the
+        /// add-in started its work on them.
         /// </summary>
-        private static void WaitForBackgroundWork()
+        private static void WaitForBackgroundWork(int freeBefore)
         {
             int idleChecks = 0;
             for (int waited = 0; idleChecks < 3 && waited < 5000; waited += 50)
             {
                 Thread.Sleep(50);
-                int available, max, io;
-                ThreadPool.GetAvailableThreads(out available, out io);
-                ThreadPool.GetMaxThreads(out max, out io);
-                idleChecks = available == max ? idleChecks + 1 : 0;
+                idleChecks = FreePoolThreads() >= freeBefore ? idleChecks + 1 : 0;
             }
+        }
+
+        private static int FreePoolThreads()
+        {
+            int free, io;
+            ThreadPool.GetAvailableThreads(out free, out io);
+            return free;
         }
     }
 }
