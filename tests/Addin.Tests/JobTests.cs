@@ -26,7 +26,7 @@ namespace Addin.Tests
             Host.Start(new ApplicationWrapper(new Workbook(), "A1", false));
 
             Assert.True(InitializationManager.Default.Initialized);
-            Assert.Contains("IQ_LTM", RefDataManager.Default.GetRefData<PeriodConstants>(RefDataType.Periods).Periods);
+            Assert.Contains("LTM", RefDataManager.Default.GetRefData<PeriodConstants>(RefDataType.Periods).Periods);
             Assert.Equal(5, UserOfficeSettings.Default.EstimatesDataVendorId);
         }
 
@@ -42,7 +42,7 @@ namespace Addin.Tests
             });
 
             Assert.Equal(DialogResult.OK, MetricLookupManager.ShowForm("rev"));
-            Assert.Equal("=\"IQ_NI\"", workbook.GetFormula("C3"));
+            Assert.Equal("=\"NET_INCOME\"", workbook.GetFormula("C3"));
         }
 
         [Fact]
