@@ -117,9 +117,9 @@ namespace ExcelStandIn
 
         /// <summary>
         /// Waits, at most five seconds, until as many pool threads are free as were before the
-        /// add-in started its work on them.
+        /// add-in started its work on them. The add-in's tests wait the same way.
         /// </summary>
-        private static void WaitForBackgroundWork(int freeBefore)
+        public static void WaitForBackgroundWork(int freeBefore)
         {
             int idleChecks = 0;
             for (int waited = 0; idleChecks < 3 && waited < 5000; waited += 50)
@@ -129,7 +129,7 @@ namespace ExcelStandIn
             }
         }
 
-        private static int FreePoolThreads()
+        public static int FreePoolThreads()
         {
             int free, io;
             ThreadPool.GetAvailableThreads(out free, out io);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using FENDALIO.ExcelWrappers;
 using FENDALIO.Settings;
@@ -30,30 +29,9 @@ namespace Addin.Tests
 
         public static void Start(ApplicationWrapper application)
         {
-            int freeBefore = FreePoolThreads();
+            int freeBefore = ExcelStandIn.Program.FreePoolThreads();
             Startup.Start(application);
-            WaitForBackgroundWork(freeBefore);
-        }
-
-        /// <summary>
-        /// Waits, at most five seconds, until as many pool threads are free as were before the
-        /// add-in started its work on them.
-        /// </summary>
-        private static void WaitForBackgroundWork(int freeBefore)
-        {
-            int idleChecks = 0;
-            for (int waited = 0; idleChecks < 3 && waited < 5000; waited += 50)
-            {
-                Thread.Sleep(50);
-                idleChecks = FreePoolThreads() >= freeBefore ? idleChecks + 1 : 0;
-            }
-        }
-
-        private static int FreePoolThreads()
-        {
-            int free, io;
-            ThreadPool.GetAvailableThreads(out free, out io);
-            return free;
+            ExcelStandIn.Program.WaitForBackgroundWork(freeBefore);
         }
 
         /// <summary>
