@@ -818,6 +818,8 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             // ShallowEquals, and a shallow match that differs in full equality is queued for a
             // recursive Modify.
             var existingItem = Get(item.ItemId);
+            if (existingItem == null)
+                return;
             var existing = CacheItemBase.GetParentChildRels(existingItem);
             var newRels = CacheItemBase.GetParentChildRels(item);
             // The root's own relationship is excluded here because the root is handled by
@@ -1083,7 +1085,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
         /// <returns></returns>
         public virtual IEnumerable<T> GetItemsById<T>(IEnumerable<int> ids, bool includeBinaryFields = true, bool includeChildren = true)
         {
-            return GetItemsById(ids, includeBinaryFields, includeChildren).Cast<T>();
+            return GetItemsById(ids, includeBinaryFields, includeChildren).OfType<T>();
         }
 
         /// <summary>
@@ -1164,6 +1166,8 @@ namespace LanbeLio.OfficeFormulas.ContentCache
                         if (itemLookup.Count == 0)
                             return new List<CacheItemBase>();
 
+                        // The field queries select the loaded subtrees, not only the requested ids.
+                        itemIds = string.Join<int>(",", itemLookup.Keys);
                         string tempTableName = string.Empty;
                         if (numberOfIds > maxInSet)
                         {

@@ -48,6 +48,12 @@ namespace ContentCache.Tests
             Cache.Modify(book);
             Assert.Equal("Moby-Dick", Stored().Title);
             Assert.Equal(7L, Cache.ItemFieldCount);
+
+            Cache.Remove(book);
+            book.Title = "Gone";
+            Cache.Modify(book);
+            Assert.Equal(0L, Cache.ItemCount);
+            Assert.Equal(0L, Cache.ItemFieldCount);
         }
 
         [Fact]

@@ -89,7 +89,10 @@ namespace ContentCache.Tests
             AssertSameBook(book, cache.Get<Book>(book.ItemId));
             AssertSameBook(book, (Book)cache[0]);
             AssertSameBook(emma, cache.Last<Book>());
-            AssertSameBook(emma, cache.GetItemsById<Book>(new[] { emma.ItemId }).Single());
+            var byId = cache.GetItemsById<Book>(new[] { book.ItemId, emma.ItemId }).ToList();
+            Assert.Equal(2, byId.Count);
+            AssertSameBook(book, byId[0]);
+            AssertSameBook(emma, byId[1]);
             Assert.Equal(new[] { "Moby Dick", "Emma" }, cache.GetItemsByType<Book>().Select(b => b.Title));
             Assert.Equal(5, cache.GetAll().Count());
             Assert.Equal(2, cache.OfType<Chapter>().Count());
