@@ -3126,7 +3126,7 @@ where
 
         /// <summary>
         /// Takes the write lock and then calls Get, which relies on the recursive policy. An item
-        /// with id 0 throws; a SQLiteException rolls back the transaction and returns silently.
+        /// with id 0 throws; a SQLiteException rolls back the transaction and is thrown on.
         /// </summary>
         protected void ModifyIndividualItem( CacheItemBase item )
         {
@@ -3463,7 +3463,7 @@ where
                     {
                         sqlTrans.Rollback( );
 
-                        return;
+                        throw;
                     }
                 }
             }
@@ -3485,10 +3485,7 @@ where
             }
 
             PauseIfNecessary( );
-            // The result of TryEnterWriteLock is ignored. After a 5-second timeout the work still
-            // runs without the lock, and ExitWriteLock in finally then throws because the lock is
-            // not held.
-            _cacheLock.TryEnterWriteLock( 5000 );
+            _cacheLock.EnterWriteLock( );
             try
             {
                 // We need to "prepare" all the new types for the items provided, to ensure we have type
@@ -3849,9 +3846,8 @@ where
         }
 
         /// <summary>
-        /// Skips the first arrayIndex items of the cache and then writes the rest starting at
-        /// array[arrayIndex]. For example, 5 items and arrayIndex 2 copy items 2 to 4 into
-        /// array[2..4].
+        /// Writes all items of the cache starting at array[arrayIndex]. For example, 5 items and
+        /// arrayIndex 2 copy items 0 to 4 into array[2..6].
         /// </summary>
         public void CopyTo(CacheItemBase[] array, int arrayIndex)
         {
@@ -3861,8 +3857,7 @@ where
             List<CacheItemBase> items = new List<CacheItemBase>();
             foreach (var item in this.GetAll())
             {
-                if (i >= arrayIndex)
-                    items.Add(item);
+                items.Add(item);
 
                 i++;
             }

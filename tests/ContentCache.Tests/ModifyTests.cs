@@ -93,6 +93,17 @@ namespace ContentCache.Tests
         }
 
         [Fact]
+        public void ModifyThrowsWhenTheDatabaseRefusesTheWrite()
+        {
+            Assert.True(Cache.ExecuteNonQuery("create trigger NoUpdate before update on Item_tbl begin select raise(abort, 'refused'); end"));
+            var book = Stored();
+            book.Title = "The Whale";
+
+            Assert.Throws<System.Data.SQLite.SQLiteException>(() => Cache.Modify(book));
+            Assert.Equal("Moby Dick", Stored().Title);
+        }
+
+        [Fact]
         public void IndexerSetterWritesTheItemBack()
         {
             var cache = Reopen();

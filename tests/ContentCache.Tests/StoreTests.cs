@@ -88,7 +88,7 @@ namespace ContentCache.Tests
 
             AssertSameBook(book, cache.Get<Book>(book.ItemId));
             AssertSameBook(book, (Book)cache[0]);
-            AssertSameBook(emma, cache.Last<Book>());
+            AssertSameBook(emma, Reopen().Last<Book>());
             var byId = cache.GetItemsById<Book>(new[] { book.ItemId, emma.ItemId }).ToList();
             Assert.Equal(2, byId.Count);
             AssertSameBook(book, byId[0]);
@@ -99,10 +99,10 @@ namespace ContentCache.Tests
             Assert.True(cache.Contains(book));
             Assert.False(cache.Contains(new Book()));
 
-            var array = new CacheItemBase[5];
+            var array = new CacheItemBase[8];
             cache.CopyTo(array, 3);
             Assert.Null(array[2]);
-            Assert.Equal(new[] { 4, 5 }, array.Skip(3).Select(i => i.ItemId));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, array.Skip(3).Select(i => i.ItemId));
 
             var bare = cache.Get<Book>(book.ItemId, includeBinaryFields: false, includeChildren: false);
             Assert.Empty(bare.Cover);
