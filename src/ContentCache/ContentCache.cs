@@ -571,6 +571,9 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             if (items == null)
                 return;
 
+            // The sequence is read twice below, so a lazy one is read once here; its items then
+            // keep the ids that AddManyShallow gives them.
+            items = items.ToList();
             PauseIfNecessary();
 
             // All trees are flattened once, so every item, root or nested, gets its ItemId before
@@ -612,6 +615,8 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             // The tree is loaded before the write lock is taken, because Get takes a read lock and
             // a read lock cannot be entered while holding the write lock.
             var item = Get(itemId);
+            if (item == null)
+                return false;
 
             _cacheLock.EnterWriteLock();
             try

@@ -114,7 +114,8 @@ namespace ContentCache.Tests
         [Fact]
         public void ReadsOverAHundredIdsAtOnce()
         {
-            Cache.AddMany(Enumerable.Range(1, 150).Select(n => new Person { Name = "Person " + n }).ToList<CacheItemBase>());
+            // A lazy sequence, as a caller's Select gives.
+            Cache.AddMany(Enumerable.Range(1, 150).Select(n => (CacheItemBase)new Person { Name = "Person " + n }));
 
             var people = Reopen().GetItemsById<Person>(Enumerable.Range(1, 150)).ToList();
 
@@ -142,6 +143,7 @@ namespace ContentCache.Tests
             cache.RemoveMany(cache.GetItemsById(new[] { 6, 7 }));
             Assert.Equal(0, cache.Count);
             Assert.False(cache.Remove(0));
+            Assert.False(cache.Remove(99));
         }
 
         [Fact]
