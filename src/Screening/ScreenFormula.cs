@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using FENDALIO.ExcelWrappers;
@@ -15,6 +16,11 @@ namespace LanbeLio.OfficeFormulas.Screening
         private ScreenIdParameter myScreenId;
         private bool myFullResults;
         private bool myShowPrompts;
+        // The cells followed so far, for the id and the count alike, so a chain of references
+        // that leads back to a cell already followed ends there.
+        private readonly HashSet<string> myFollowedCells = new HashSet<string>();
+        // A cell address, with or without $ marks, at the end of the text.
+        private const string CellAddressPattern = @"[A-Za-z]\$?[1-9][0-9]*$";
 
         public ScreenFormula(string inFormula)
             : this(inFormula, true)
@@ -27,10 +33,10 @@ namespace LanbeLio.OfficeFormulas.Screening
             {
                 // Parameters span the first "(" to the first ")", so a parameter that itself
                 // contains parentheses is cut short; splitting on every comma means a quoted
-                // argument containing a comma also splits.
+                // argument containing a comma also splits. Spaces around a parameter are dropped.
                 int startParams = inFormula.IndexOf("(") + 1;
                 int endParams = inFormula.IndexOf(")");
-                string[] parameters = inFormula.Substring(startParams, endParams - startParams).Split(',');
+                string[] parameters = inFormula.Substring(startParams, endParams - startParams).Split(',').Select(p => p.Trim()).ToArray();
 
                 // Fewer than three parameters leaves every field at its default and shows a
                 // warning instead of throwing.
@@ -161,13 +167,14 @@ namespace LanbeLio.OfficeFormulas.Screening
 
         private void GetScreenId(string inScreenId)
         {
-            inScreenId = inScreenId.Replace(@"""", "");
+            inScreenId = inScreenId.Replace(@"""", "").TrimStart('=');
 
-            // Anything without the "IQS" prefix is taken as a cell reference; the cell's formula
-            // text is parsed again by recursion, so a cell pointing back to itself never ends.
-            if (!inScreenId.ToLower().StartsWith("iqs"))
+            // A cell address without the "IQS" prefix is taken as a cell reference; the cell's
+            // formula text is parsed again by recursion, up to a cell already followed. The
+            // formula's own reference is the one kept for WriteFormula.
+            if (!inScreenId.ToLower().StartsWith("iqs") && Regex.IsMatch(inScreenId, CellAddressPattern) && myFollowedCells.Add(inScreenId))
             {
-                myScreenId.CellReference = inScreenId;
+                myScreenId.CellReference = myScreenId.CellReference ?? inScreenId;
                 using (Worksheet wks = LanbeLio.Excel.Addin.Default.GlobalApplicationWapper_DoNotDispose.GetActiveWorksheet())
                 {
                     GetScreenId(wks.GetRange(inScreenId).Formula.ToString());
@@ -176,7 +183,8 @@ namespace LanbeLio.OfficeFormulas.Screening
             else
             {
                 int i;
-                // "IQS123456" yields 123456; a prefix followed by non-digits stores -1 as the id.
+                // "IQS123456" yields 123456; anything else, a cell already followed included,
+                // stores -1 as the id.
                 if (inScreenId.ToLower().StartsWith("iqs") && int.TryParse(inScreenId.Substring(3), out i))
                 {
                     myScreenId.Value = i;
@@ -190,26 +198,36 @@ namespace LanbeLio.OfficeFormulas.Screening
         }
         private void GetNumResults(string inNumResults)
         {
+            inNumResults = inNumResults.TrimStart('=');
             if (!string.IsNullOrEmpty(inNumResults) && inNumResults.ToUpper().Trim(new char[] { '"' }) == "IQ_ALL_RESULTS")
             {
                 myNumberOfResults.AllResults = true;
             }
-            else if (Regex.IsMatch(inNumResults, @"[A-Za-z][1-9]"))
+            else if (Regex.IsMatch(inNumResults, CellAddressPattern) && myFollowedCells.Add(inNumResults))
             {
-                myNumberOfResults.CellReference = inNumResults;
+                myNumberOfResults.CellReference = myNumberOfResults.CellReference ?? inNumResults;
                 using (Worksheet wks = LanbeLio.Excel.Addin.Default.GlobalApplicationWapper_DoNotDispose.GetActiveWorksheet())
                 {
                     // The referenced cell's formula is parsed with the same rules, so a cell
-                    // holding IQ_ALL_RESULTS or another reference is followed too.
+                    // holding IQ_ALL_RESULTS or another reference is followed too; the formula's
+                    // own reference is the one kept.
                     GetNumResults(wks.GetRange(inNumResults).Formula.ToString());
                 }
             }
             else
             {
                 inNumResults = inNumResults.Replace(@"""", "");
-                // Convert.ToInt32 throws on text that is neither a number nor matched above, and a
-                // blank cell's empty formula also reaches here.
-                myNumberOfResults.Value = Convert.ToInt32(inNumResults);
+                // Text that is neither a number nor matched above, a blank cell's empty formula
+                // and a cell already followed are shown as a prompt and leave the count at 0.
+                int i;
+                if (int.TryParse(inNumResults, out i))
+                {
+                    myNumberOfResults.Value = i;
+                }
+                else
+                {
+                    ShowMsg("Please enter the number of results as a number or \"IQ_ALL_RESULTS\".  Example: 25");
+                }
             }
         }
         private ArrayLayout GetLayout(string inLayout)

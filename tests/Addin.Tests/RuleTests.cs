@@ -176,11 +176,19 @@ namespace Addin.Tests
         [InlineData("=CIQSCREEN(\"IQSX1\",\"X\",3)", -1, ArrayLayout.Down, 3, false, "=CIQSCREEN(\"IQS-1\",\"D\",3)")]
         [InlineData("=CIQSCREEN(\"IQS1\",\"A\")", 0, ArrayLayout.Down, 0, false, "=CIQSCREEN(\"IQS0\",\"D\",0)")]
         [InlineData("=SUM(A1)", 0, ArrayLayout.Down, 0, false, "=CIQSCREEN(\"IQS0\",\"D\",0)")]
+        [InlineData("=CIQSCREEN(C2, \"A\", $B$2, \"IQ_IDS_WITH_CRITERIA\")", 77, ArrayLayout.Across, -1, true, "=CIQSCREEN(C2,\"A\",$B$2,\"IQ_IDS_WITH_CRITERIA\")")]
+        [InlineData("=CIQSCREEN(D2,\"D\",E2)", -1, ArrayLayout.Down, 0, false, "=CIQSCREEN(D2,\"D\",E2)")]
+        [InlineData("=CIQSCREEN(\"IQS1\",\"D\",F2)", 1, ArrayLayout.Down, 0, false, "=CIQSCREEN(\"IQS1\",\"D\",F2)")]
         public void ScreenFormulaReadsIdLayoutAndCountFollowingCellsAndRewritesIt(string formula, int id, ArrayLayout layout, int count, bool full, string rewritten)
         {
             Workbook workbook = new Workbook();
             workbook.SetFormula("A2", "IQS77");
             workbook.SetFormula("B2", "IQ_ALL_RESULTS");
+            // A chain of references, two cycles, and F2 left blank.
+            workbook.SetFormula("C2", "=A2");
+            workbook.SetFormula("D2", "=D2");
+            workbook.SetFormula("E2", "=E3");
+            workbook.SetFormula("E3", "=E2");
             Host.Start(new ApplicationWrapper(workbook, "A1", false));
 
             ScreenFormula screen = new ScreenFormula(formula, false);
