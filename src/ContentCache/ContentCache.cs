@@ -3857,14 +3857,11 @@ where
         public void CopyTo(CacheItemBase[] array, int arrayIndex)
         {
             var max = this.Count - 1;
-            int i = 0;
 
             List<CacheItemBase> items = new List<CacheItemBase>();
             foreach (var item in this.GetAll())
             {
                 items.Add(item);
-
-                i++;
             }
 
             items.CopyTo(array, arrayIndex);
