@@ -68,6 +68,28 @@ namespace ContentCache.Tests
         }
 
         [Fact]
+        public void AddManyWaitsForAReadThatHoldsTheLockOverFiveSeconds()
+        {
+            var note = new SlowNote { Text = "slow" };
+            Cache.Add(note);
+            SlowNote.SetterDelay = 6000;
+            try
+            {
+                var read = Task.Run(() => Cache.Get(note.ItemId));
+                System.Threading.Thread.Sleep(500);
+                Cache.AddMany(new List<CacheItemBase> { new Person { Name = "Waiting" } });
+
+                Assert.True(read.IsCompleted);
+                Assert.Equal("slow", ((SlowNote)read.Result).Text);
+                Assert.Equal(2, Cache.Count);
+            }
+            finally
+            {
+                SlowNote.SetterDelay = 0;
+            }
+        }
+
+        [Fact]
         public void RootsAreLinkedToThemselvesAndChildrenToTheirProperty()
         {
             var book = MobyDick();

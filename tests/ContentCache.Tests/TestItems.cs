@@ -33,6 +33,17 @@ namespace ContentCache.Tests
     }
 
     /// <summary>
+    /// A note whose setter waits SetterDelay milliseconds, so a read that fills it holds the
+    /// cache's read lock that long.
+    /// </summary>
+    public class SlowNote : CacheItemBase
+    {
+        public static int SetterDelay;
+        private string _text;
+        public string Text { get { return _text; } set { System.Threading.Thread.Sleep(SetterDelay); _text = value; } }
+    }
+
+    /// <summary>
     /// Each test gets its own initialized cache file.
     /// </summary>
     public abstract class CacheTestBase : IDisposable
