@@ -623,7 +623,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             {
                 // The joined ids are formatted into the SQL directly. They come from stored
                 // integer ids, so the list is digits and commas only.
-                var flattenedItemIds = string.Join(",", CacheItemBase.FlattenChildren(item, true).Cast<CacheItemBase>().Select(cib => cib.ItemId.ToString()));
+                var flattenedItemIds = string.Join(",", CacheItemBase.FlattenChildren(item, true).Select(cib => cib.ItemId.ToString()));
 
                 using (var sqlConn = new SQLiteConnection(ConnectionString))
                 {
@@ -685,7 +685,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             _cacheLock.EnterWriteLock();
             try
             {
-                var flattenedItemIds = string.Join(",", CacheItemBase.FlattenChildren(item, true).Cast<CacheItemBase>().Select(cib => cib.ItemId.ToString()));
+                var flattenedItemIds = string.Join(",", CacheItemBase.FlattenChildren(item, true).Select(cib => cib.ItemId.ToString()));
 
                 using (var sqlConn = new SQLiteConnection(ConnectionString))
                 {
@@ -769,7 +769,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
                             }
                         }
 
-                        var flattendedIds = string.Join(",", allItems.Cast<CacheItemBase>().Select(cib => cib.ItemId.ToString()));
+                        var flattendedIds = string.Join(",", allItems.Select(cib => cib.ItemId.ToString()));
 
                         // Both directions are matched, so links from outside parents into any
                         // removed item go too.
@@ -892,7 +892,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
             {
                 // Each changed child is recursed into, so changes deeper in the tree are applied
                 // level by level.
-                Modify((itemToModify as ParentChildRel).Child);
+                Modify(itemToModify.Child);
             }
 
             // Remove any items that might need an update
@@ -948,7 +948,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
 
                         // This can get pretty hefty, not sure if there's an easier way... I wish we had have soft references to 
                         // parent objects instead of strong references to parents and children though, to make this easier.
-                        var flattenedItemIds = string.Join(",", itemLookup.Keys.Cast<int>().Select(i => i.ToString()));
+                        var flattenedItemIds = string.Join(",", itemLookup.Keys.Select(i => i.ToString()));
 
                         // Populate Fields in each item with a second roundtrip, I think doing this all at once would be overly complicated
                         sqlCmd.CommandText = string.Format(
@@ -1049,7 +1049,7 @@ namespace LanbeLio.OfficeFormulas.ContentCache
 
                         // Types are translated to short ids through their full names, which is the
                         // same key used when the types were registered.
-                        var typeIds = string.Join<short>(",", types.Cast<Type>().Select(type => TypeCache[ReflectionCache.GetFullTypeName(type)]));
+                        var typeIds = string.Join<short>(",", types.Select(type => TypeCache[ReflectionCache.GetFullTypeName(type)]));
 
                         sqlCmd.CommandType = CommandType.Text;
                         sqlCmd.CommandText =
@@ -1757,7 +1757,7 @@ inner join {5} i on i.{6} = itf.{6}",
                         {
                             // Type filters here take full type-name strings, not Type objects, and
                             // each must already be in TypeCache.
-                            var typeIds = string.Join(",", types.Cast<string>().Select(type => this.TypeCache[type].ToString()).ToArray());
+                            var typeIds = string.Join(",", types.Select(type => this.TypeCache[type].ToString()).ToArray());
 
                             sqlCmd.CommandText += string.Format(
                                     " and i.{0} in (" + typeIds + ")",
@@ -1882,9 +1882,7 @@ inner join {5} i on i.{6} = itf.{6}",
 
                         sqlCmd.CommandType = CommandType.Text;
 
-                        var q = string.Empty;
-
-                        sqlCmd.CommandText = q + string.Format(@"
+                        sqlCmd.CommandText = string.Format(@"
 select 
     i.{11}
     , i.{17}
@@ -1946,7 +1944,7 @@ inner join {14} pcr on i.{3} = pcr.{15}",
 
                         if (itemTypes != null)
                         {
-                            var typeIds = string.Join(",", itemTypes.Cast<Type>().Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString( )).ToArray());
+                            var typeIds = string.Join(",", itemTypes.Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString( )).ToArray());
                             sqlCmd.CommandText += string.Format(" and i.{0} in ({1})", Schema.Item_tbl.Columns.TypeId, typeIds);
 
                         }
@@ -1981,7 +1979,7 @@ inner join {14} pcr on i.{3} = pcr.{15}",
                             }
                         }
 
-                        var itemIds = string.Join(",", itemLookup.Keys.Cast<int>().Select(g => g.ToString()));
+                        var itemIds = string.Join(",", itemLookup.Keys.Select(g => g.ToString()));
                         // Binary fields are queried only when at least one item matched, avoiding
                         // an empty IN list.
                         if (itemIds.Length > 0)
@@ -2105,7 +2103,7 @@ where
 
                         if (itemTypes != null)
                         {
-                            var typeIds = string.Join(",", itemTypes.Cast<Type>().Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
+                            var typeIds = string.Join(",", itemTypes.Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
                             limitText += string.Format("\nand i.{1} in ({0})", typeIds, Schema.Item_tbl.Columns.TypeId);
                         }
 
@@ -2201,14 +2199,14 @@ where
                                     Schema.Item_tbl.Name, Schema.Item_tbl.Columns.ItemId, maxResults);
 
                         var paramText = " (\n";
-                        paramText += string.Join(" or ", parameters.Cast<string>().Select(param => string.Format("itf.{0} like {1}", Schema.ItemField_tbl.Columns.PropertyValueAsString, param)).ToArray());
+                        paramText += string.Join(" or ", parameters.Select(param => string.Format("itf.{0} like {1}", Schema.ItemField_tbl.Columns.PropertyValueAsString, param)).ToArray());
                         paramText += "\n)\n";
 
                         limitText += paramText;
 
                         if (itemTypes != null)
                         {
-                            var typeIds = string.Join(",", itemTypes.Cast<Type>().Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
+                            var typeIds = string.Join(",", itemTypes.Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
                             limitText += string.Format("\nand i.{1} in ({0})", typeIds, Schema.Item_tbl.Columns.TypeId);
                         }
 
@@ -2344,7 +2342,7 @@ where
 
                         if (itemTypes != null)
                         {
-                            var typeIds = string.Join(",", itemTypes.Cast<Type>().Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
+                            var typeIds = string.Join(",", itemTypes.Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
                             limitText += string.Format(@"
                             and i.{1} in ({0})", typeIds, Schema.Item_tbl.Columns.TypeId);
                         }
@@ -2570,7 +2568,7 @@ where
 
                         if (itemTypes != null)
                         {
-                            var typeIds = string.Join(",", itemTypes.Cast<Type>().Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
+                            var typeIds = string.Join(",", itemTypes.Select(type => this.TypeCache[ReflectionCache.GetFullTypeName(type)].ToString()));
                             limitText += string.Format(@"
                             and i.{1} in ({0})", typeIds, Schema.Item_tbl.Columns.TypeId);
                         }
@@ -2579,8 +2577,7 @@ where
                         group by itf.{0}
                         limit ({1})", Schema.ItemField_tbl.Columns.ItemId, maxResults > 0 ? maxResults : -1);
 
-                        var commandText = string.Empty;
-                        commandText = string.Format(@"
+                        var commandText = string.Format(@"
                         select
                         i.{4}, i.{5}, i.{9}, itf.*, pcr.*
                         from
@@ -2916,8 +2913,7 @@ where
                         sqlCmd.CommandType = CommandType.Text;
                         sqlCmd.CommandText = query;
 
-                        var result = sqlCmd.ExecuteScalar();
-                        return result;
+                        return sqlCmd.ExecuteScalar();
                     }
                 }
             }
@@ -3302,7 +3298,7 @@ where
                                 sqlAdap.Update( updateRows.ToArray( ) );
                             }
 
-                            string searchableFieldIds = string.Join( ",", mutatedFields.Cast<Field>( ).Where( f => f.Searchable ).Select( f => f.ItemFieldId.ToString( ) ) );
+                            string searchableFieldIds = string.Join( ",", mutatedFields.Where( f => f.Searchable ).Select( f => f.ItemFieldId.ToString( ) ) );
                             if ( searchableFieldIds.Length > 0 )
                             {
                                 // Remove qgrams for each mutated field that is searchable (after updating them into the table)
@@ -3343,7 +3339,7 @@ where
                         // Remove any that need deletion
                         if ( removedFields.Any( ) )
                         {
-                            var itemsToRemove = string.Join( ",", removedFields.Cast<Field>( ).Select( f => f.ItemFieldId.ToString( ) ) );
+                            var itemsToRemove = string.Join( ",", removedFields.Select( f => f.ItemFieldId.ToString( ) ) );
 
                             // Q-grams are deleted before their fields.
                             sqlCmd.CommandText = string.Format( "delete from {1} where {2} in ({0});", itemsToRemove, Schema.Search_Field_QGram_tbl.Name, Schema.Search_Field_QGram_tbl.Columns.ItemFieldId );
@@ -3363,7 +3359,7 @@ where
                         // Check for new or mutaed item fields
                         foreach ( BinaryField binaryField in item.BinaryFields )
                         {
-                            var existingBinary = existingItem.BinaryFields.Where( bfield => bfield.ItemFieldId == binaryField.ItemFieldId ).FirstOrDefault( ) as BinaryField;
+                            var existingBinary = existingItem.BinaryFields.Where( bfield => bfield.ItemFieldId == binaryField.ItemFieldId ).FirstOrDefault( );
                             if ( existingBinary != null )
                             {
                                 // A changed empty binary value is not treated as a change, so it
@@ -3454,7 +3450,7 @@ where
                         {
                             // The ids are quoted here, unlike the other delete lists. SQLite
                             // compares them as text against the integer column.
-                            var binaryField = string.Join( ",", removedBinaryFields.Cast<BinaryField>( ).Select( bf => "'" + bf.ItemFieldId.ToString( ) + "'" ) );
+                            var binaryField = string.Join( ",", removedBinaryFields.Select( bf => "'" + bf.ItemFieldId.ToString( ) + "'" ) );
 
                             sqlCmd.CommandText = string.Format( "delete from {0} where {1} in ({2})", Schema.ItemBinaryField_tbl.Name, Schema.ItemBinaryField_tbl.Columns.ItemBinaryFieldId, binaryField );
                             sqlCmd.ExecuteNonQuery( );
@@ -3856,8 +3852,6 @@ where
         /// </summary>
         public void CopyTo(CacheItemBase[] array, int arrayIndex)
         {
-            var max = this.Count - 1;
-
             List<CacheItemBase> items = new List<CacheItemBase>();
             foreach (var item in this.GetAll())
             {
