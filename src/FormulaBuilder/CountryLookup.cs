@@ -82,7 +82,7 @@ namespace LanbeLio.OfficeFormulas.FormulaBuilder
             {
                 // The whole region and country tree comes as one XML string in the first menu
                 // item; an empty collection makes the indexer throw here.
-                string refData = (lst[0] as MenuItem).Value;
+                string refData = lst[0].Value;
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
                 doc.LoadXml(refData);
 
@@ -188,7 +188,7 @@ namespace LanbeLio.OfficeFormulas.FormulaBuilder
             if (_multiSelectMode)
             {
                 // Enabled as long as at least one item in the search list is checked.
-                OkButton.Enabled = searchTreeView.searchList.Cast<CountryTreeItem>().Any(c => c.TreeRef.Checked);
+                OkButton.Enabled = searchTreeView.searchList.Any(c => c.TreeRef.Checked);
             }
         }
         #endregion

@@ -58,8 +58,7 @@ namespace LanbeLio.OfficeFormulas.FormulaBuilder
             get
             {
                 EnsureDefault();
-                InitializationManager obj = InitializationManager._default;
-                return obj;
+                return _default;
             }
         }
 
