@@ -19,7 +19,7 @@ namespace Addin.Tests
     public class JobTests
     {
         [Fact]
-        public void A1_StartLoadsPeriodsAndCorrectsTheVendorSetting()
+        public void StartLoadsPeriodsAndCorrectsTheVendorSetting()
         {
             File.WriteAllText(Host.SettingsFile, "99");
 
@@ -31,7 +31,7 @@ namespace Addin.Tests
         }
 
         [Fact]
-        public void A2_MetricLookupWritesThePickedMetricIntoTheActiveCell()
+        public void MetricLookupWritesThePickedMetricIntoTheActiveCell()
         {
             Workbook workbook = new Workbook();
             Host.Start(new ApplicationWrapper(workbook, "C3", false));
@@ -46,7 +46,7 @@ namespace Addin.Tests
         }
 
         [Fact]
-        public void A3_CountryLookupTellsThePickedCountry()
+        public void CountryLookupTellsThePickedCountry()
         {
             Host.Start(new ApplicationWrapper(new Workbook(), "A1", false));
             using (CountryLookup lookup = new CountryLookup(false, "jap"))
@@ -64,7 +64,7 @@ namespace Addin.Tests
         }
 
         [Fact]
-        public void A4_ScreenFormulaFollowsTheCountCellAndRewritesTheFormula()
+        public void ScreenFormulaFollowsTheCountCellAndRewritesTheFormula()
         {
             Workbook workbook = new Workbook();
             workbook.SetFormula("A1", "=CIQSCREEN(\"IQS123456\",\"A\",B1)");

@@ -4,7 +4,7 @@ using Xunit;
 namespace ContentCache.Tests
 {
     /// <summary>
-    /// Job C4: Modify and the indexer's setter, each change seen from a new ContentCache.
+    /// Modify and the indexer's setter, each change seen from a new ContentCache.
     /// </summary>
     public class ModifyTests : CacheTestBase
     {

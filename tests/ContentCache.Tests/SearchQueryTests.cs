@@ -6,7 +6,7 @@ using Xunit;
 namespace ContentCache.Tests
 {
     /// <summary>
-    /// Jobs C6 (q-gram search) and C7 (LIKE queries), read through a new ContentCache.
+    /// Q-gram search and LIKE queries, read through a new ContentCache.
     /// </summary>
     public class SearchQueryTests : CacheTestBase
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace ContentCache.Tests
 {
     /// <summary>
-    /// Jobs C1 (create and check), C2 (add), C3 (read), C5 (remove) and C8 (raw SQL, pause).
+    /// Create and check, add, read, remove, raw SQL and pause.
     /// </summary>
     public class StoreTests : CacheTestBase
     {
